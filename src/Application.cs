@@ -32,7 +32,7 @@ namespace PSTExtractor
                 string infilename = Path.GetFileName(inputPath);
                 arguments.TryGetValue("outputDirPostfix", out outputDirPostfix);
                 
-                log4net.GlobalContext.Properties["LogFileName"] = logPath + "\\logs\\" + infilename + "\\" + "PSTExtractor";
+                log4net.GlobalContext.Properties["LogFileName"] = Path.Combine(logPath, "logs", infilename, "PSTExtractor");
                 XmlConfigurator.Configure();
                 Logger = LogManager.GetLogger("root");
 
@@ -54,7 +54,7 @@ namespace PSTExtractor
                 json = json.Replace("<TOTALITEMS>", totalItemsInPST.ToString());
                 json = json.Replace("<EXTACTEDITEMS>", totalEMLsGenerated.ToString());
                 
-                using (StreamWriter sw = File.CreateText(logPath + "\\logs\\" + infilename + "\\" + "extraction-result.log"))
+                using (StreamWriter sw = File.CreateText(Path.Combine(logPath, "logs", infilename, "extraction-result.log")))
                 {
                     sw.WriteLine(json);
                 }

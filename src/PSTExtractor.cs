@@ -36,14 +36,14 @@ namespace PSTExtractor
             PersonalStorage personalStorage = PersonalStorage.FromFile(InputPath);
             FolderInfo folderInfo = personalStorage.RootFolder;
             string infilename = Path.GetFileName(InputPath);
-            string emlDir = OutputPath + "\\" + infilename;
+            string emlDir = OutputPath + Path.DirectorySeparatorChar + infilename;
             if(this.OutputDirPostfix != null && this.OutputDirPostfix != "")
             {
-                emlDir = emlDir + "-" + this.OutputDirPostfix + "\\";
+                emlDir = emlDir + "-" + this.OutputDirPostfix + Path.DirectorySeparatorChar;
             }
             else
             {
-                emlDir = emlDir + "\\";
+                emlDir = emlDir + Path.DirectorySeparatorChar;
             }
             ExtractMsgFiles(personalStorage, folderInfo, emlDir);
 
@@ -105,7 +105,7 @@ namespace PSTExtractor
                         internetMessageId = internetMessageId.Replace(character.ToString(), "");
                     }
 
-                    string emlFileName = emlDir + "\\" + internetMessageId + ".eml";
+                    string emlFileName = emlDir + Path.DirectorySeparatorChar + internetMessageId + ".eml";
                     //extract message from personal storage
                     MapiMessage mapiMessage = personalStorage.ExtractMessage(messageInfo);
 
@@ -133,8 +133,8 @@ namespace PSTExtractor
                         Logger.Info("Saving file " + emlFileName + " Type:" + messageInfo.MessageClass);
                     }
 
-                    Logger.Info("Saving Meta File " + emlDir + "\\" + internetMessageId + ".meta");
-                    SaveMetaDataFile(emlDir + "\\" + internetMessageId, personalStorage, messageInfo, mapiMessage);
+                    Logger.Info("Saving Meta File " + emlDir + Path.DirectorySeparatorChar + internetMessageId + ".meta");
+                    SaveMetaDataFile(emlDir + Path.DirectorySeparatorChar + internetMessageId, personalStorage, messageInfo, mapiMessage);
 
                     this.TotalEMLsGenerated++;
                 }
@@ -150,7 +150,7 @@ namespace PSTExtractor
                 foreach (FolderInfo subFolderInfo in folderInfo.GetSubFolders())
                 {
                     string subFolderName = RemoveInvalidFileNameChars(subFolderInfo.DisplayName).TrimEnd('.', ' ');
-                    string subFolder1Path = emlDir + "\\" + subFolderName;
+                    string subFolder1Path = emlDir + Path.DirectorySeparatorChar + subFolderName;
                     ExtractMsgFiles(personalStorage, subFolderInfo, subFolder1Path);
                 }
             }

@@ -48,7 +48,8 @@ namespace Aspose.Email.Storage.Pst
             count(item, out int number);
             for (int i = 0; i < number; i++)
             {
-                if (child(item, i, out IntPtr childItem) == 1)
+                IntPtr childItem = IntPtr.Zero; // libpff fills only a pointer that is not set yet
+                if (child(item, i, out childItem) == 1)
                 {
                     yield return childItem;
                 }
