@@ -246,7 +246,7 @@ namespace PSTExtractor
 
 
             // Conversation ID
-            long convIdPropTag = 2149580803;
+            long convIdPropTag = 2149646339;
             MapiProperty convIdProp = personalStorage.ExtractProperty(messageInfo.EntryId, convIdPropTag);
             string convId = "";
             if (convIdProp != null)
@@ -396,7 +396,7 @@ namespace PSTExtractor
 
 
 
-            metaDataContent += "}";
+            metaDataContent = "{" + metaDataContent.Substring(1).TrimStart(',') + "}";
             
 
             using (StreamWriter sw = File.CreateText(emlFileName + ".meta"))
