@@ -52,16 +52,7 @@ namespace Aspose.Email.Mapi
 
         public override string ToString()
         {
-            switch (valueType)
-            {
-                case 0x0002: return BitConverter.ToInt16(data, 0).ToString();
-                case 0x0003: return Int32.ToString();
-                case 0x0014: return BitConverter.ToInt64(data, 0).ToString();
-                case 0x000B: return (data[0] != 0).ToString();
-                case 0x001E:
-                case 0x001F: return GetString();
-                default: return BitConverter.ToString(data);
-            }
+            return valueType == 0x0003 ? Int32.ToString() : GetString();
         }
     }
 
