@@ -33,21 +33,20 @@ namespace Aspose.Email.Mapi
     public class MapiProperty
     {
         private readonly uint valueType;
-        private readonly byte[] data;
 
         internal MapiProperty(uint valueType, byte[] data)
         {
             this.valueType = valueType;
-            this.data = data;
+            Data = data;
         }
 
-        internal byte[] Data => data;
+        internal byte[] Data { get; }
 
-        internal int Int32 => BitConverter.ToInt32(data, 0);
+        internal int Int32 => BitConverter.ToInt32(Data, 0);
 
         public string GetString()
         {
-            return (valueType == 0x001F ? Encoding.Unicode : Encoding.UTF8).GetString(data).TrimEnd('\0');
+            return (valueType == 0x001F ? Encoding.Unicode : Encoding.UTF8).GetString(Data).TrimEnd('\0');
         }
 
         public override string ToString()
