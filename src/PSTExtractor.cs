@@ -3,6 +3,7 @@ using Aspose.Email.Storage.Pst;
 using log4net;
 using log4net.Config;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,6 +16,7 @@ namespace PSTExtractor
         private long TotalItemsInPST;
         private long TotalEMLsGenerated;
         private long TotalItemsSkipped;
+        private HashSet<string> SavedEmlFiles = new HashSet<string>();
 
         string InputPath = "";
         string OutputPath = "";
@@ -106,6 +108,12 @@ namespace PSTExtractor
                     }
 
                     string emlFileName = emlDir + Path.DirectorySeparatorChar + internetMessageId + ".eml";
+                    if (SavedEmlFiles.Contains(emlFileName))
+                    {
+                        // another message of this folder has the same id: keep both
+                        internetMessageId += "-" + GenerateId();
+                        emlFileName = emlDir + Path.DirectorySeparatorChar + internetMessageId + ".eml";
+                    }
                     //extract message from personal storage
                     MapiMessage mapiMessage = personalStorage.ExtractMessage(messageInfo);
 
@@ -133,6 +141,7 @@ namespace PSTExtractor
                         Logger.Info("Saving file " + emlFileName + " Type:" + messageInfo.MessageClass);
                     }
 
+                    SavedEmlFiles.Add(emlDir + Path.DirectorySeparatorChar + internetMessageId + ".eml");
                     Logger.Info("Saving Meta File " + emlDir + Path.DirectorySeparatorChar + internetMessageId + ".meta");
                     SaveMetaDataFile(emlDir + Path.DirectorySeparatorChar + internetMessageId, personalStorage, messageInfo, mapiMessage);
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using log4net;
 using MimeKit;
 using Xunit;
@@ -14,12 +15,12 @@ namespace PSTExtractor
 
         public void Dispose() => Directory.Delete(work, true);
 
-        private string Extract(string outputDirPostfix, out long total, out long generated, out long skipped)
+        private string Extract(string outputDirPostfix, out long total, out long generated, out long skipped, string pst = null)
         {
             total = generated = skipped = 0;
-            new PSTExtractor(SamplePst, work, work, outputDirPostfix, LogManager.GetLogger("test"))
+            new PSTExtractor(pst ?? SamplePst, work, work, outputDirPostfix, LogManager.GetLogger("test"))
                 .ExtractItems(ref total, ref generated, ref skipped);
-            return Path.Combine(work, "sample.pst", "Top of Personal Folders");
+            return Path.Combine(work, Path.GetFileName(pst ?? SamplePst), "Top of Personal Folders");
         }
 
         private static string[] Names(string dir) => Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
@@ -67,6 +68,28 @@ namespace PSTExtractor
             Assert.Equal("Revenue grew 5%.\n", System.Text.Encoding.UTF8.GetString(content.ToArray()));
             Assert.Contains("<b>plan", MimeMessage.Load(Path.Combine(inbox, "Projects", "<m4.plan@example.com>.eml")).HtmlBody);
         }
+
+        [Fact]
+        public void KeepsBothMessagesOfAFolderThatShareAnId()
+        {
+            // A copy of the sample in which the report's message id reads "Draft without id" once its slashes go,
+            // and the draft's subject "Draft without id" stands under the message id's tag.
+            byte[] pst = File.ReadAllBytes(SamplePst);
+            Patch(pst, Encoding.Unicode.GetBytes("<q3/report@example.com>"), Encoding.Unicode.GetBytes("Draft without id///////"));
+            Patch(pst, new byte[] { 0x37, 0, 0x1F, 0, 0x40, 0, 0, 0, 0x42 }, new byte[] { 0x35, 0x10 });
+            string copies = Path.Combine(Directory.CreateDirectory(Path.Combine(work, "in")).FullName, "copies.pst");
+            File.WriteAllBytes(copies, pst);
+
+            string inbox = Path.Combine(Extract(null, out _, out long generated, out _, copies), "Inbox");
+
+            Assert.Equal(5, generated);
+            string[] names = Names(inbox);
+            Assert.Matches("^Draft without id-[0-9]+\\.eml$", names[0]);
+            Assert.Equal(new[] { Path.ChangeExtension(names[0], ".meta"), "Draft without id.eml", "Draft without id.meta" }, names.Skip(1).Take(3));
+            Assert.Equal("Quarterly report", MimeMessage.Load(Path.Combine(inbox, "Draft without id.eml")).Subject);
+        }
+
+        private static void Patch(byte[] data, byte[] from, byte[] to) => to.CopyTo(data, data.AsSpan().IndexOf(from));
 
         [Theory]
         [InlineData("x", "sample.pst-x")]
