@@ -126,8 +126,8 @@ namespace PSTExtractor
                         string messageIdfromFile = GetMId(emlFileName);
                         if(messageIdfromFile != "")
                         {
-                            internetMessageId = RemoveInvalidFileNameChars(messageIdfromFile);
-                            string newFileName = RenameFileToMessageID(emlFileName, internetMessageId);
+                            string newFileName = RenameFileToMessageID(emlFileName, RemoveInvalidFileNameChars(messageIdfromFile));
+                            internetMessageId = Path.GetFileNameWithoutExtension(newFileName != "" ? newFileName : emlFileName);
 
                             Logger.Info("Saving file " + newFileName + " Type:" + messageInfo.MessageClass);
                         }
