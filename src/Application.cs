@@ -21,7 +21,7 @@ namespace PSTExtractor
                 Dictionary<string, string> arguments = new Dictionary<string, string>();
                 for (int i = 0; i < args.Length; i++)
                 {
-                    string[] arg = args[i].Split('=');
+                    string[] arg = args[i].Split('=', 2);
                     arguments.Add(arg[0], arg[1]);
                 }
 
