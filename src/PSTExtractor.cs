@@ -35,7 +35,7 @@ namespace PSTExtractor
         public void ExtractItems(ref long totalItemsInPST, ref long totalEMLsGenerated, ref long totalItemsSkipped)
         {
             
-            PersonalStorage personalStorage = PersonalStorage.FromFile(InputPath);
+            using PersonalStorage personalStorage = PersonalStorage.FromFile(InputPath);
             FolderInfo folderInfo = personalStorage.RootFolder;
             string infilename = Path.GetFileName(InputPath);
             string emlDir = OutputPath + Path.DirectorySeparatorChar + infilename;

@@ -18,6 +18,7 @@ namespace Aspose.Email.Storage.Pst
 
         [DllImport(Lib)] internal static extern int libpff_file_initialize(out IntPtr file, IntPtr error = default);
         [DllImport(Lib)] internal static extern int libpff_file_open(IntPtr file, string filename, int accessFlags, IntPtr error = default);
+        [DllImport(Lib)] internal static extern int libpff_file_close(IntPtr file, IntPtr error = default);
         [DllImport(Lib)] internal static extern int libpff_file_free(ref IntPtr file, IntPtr error = default);
         [DllImport(Lib)] internal static extern int libpff_file_get_root_folder(IntPtr file, out IntPtr rootFolder, IntPtr error = default);
         [DllImport(Lib)] internal static extern int libpff_file_get_item_by_identifier(IntPtr file, uint identifier, out IntPtr item, IntPtr error = default);

@@ -7,9 +7,9 @@ using Aspose.Email.Mapi;
 
 namespace Aspose.Email.Storage.Pst
 {
-    public class PersonalStorage
+    public class PersonalStorage : IDisposable
     {
-        private readonly IntPtr file;
+        private IntPtr file;
 
         private PersonalStorage(IntPtr file)
         {
@@ -25,6 +25,12 @@ namespace Aspose.Email.Storage.Pst
                 throw new IOException("Cannot open PST file " + path);
             }
             return new PersonalStorage(file);
+        }
+
+        public void Dispose()
+        {
+            Libpff.libpff_file_close(file);
+            Libpff.libpff_file_free(ref file);
         }
 
         public FolderInfo RootFolder
