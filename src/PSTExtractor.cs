@@ -400,7 +400,7 @@ namespace PSTExtractor
 
             if (!String.IsNullOrEmpty(tagsStr))
             {
-                metaDataContent += ",\"tagNames\":\"" + tagsStr + "\"";
+                metaDataContent += ",\"tagNames\":\"" + tagsStr.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             }
 
 
