@@ -79,10 +79,10 @@ namespace PSTExtractor
 
                 foreach (MessageInfo messageInfo in messageInfoCollection)
                 {
-                    MapiProperty property1 = personalStorage.ExtractProperty(messageInfo.EntryId, MapiPropertyTag.PR_INTERNET_MESSAGE_ID_W);
+                    MapiProperty internetMessageIdProperty = personalStorage.ExtractProperty(messageInfo.EntryId, MapiPropertyTag.PR_INTERNET_MESSAGE_ID_W);
                     string generatedId = "";
                     bool idFound = true;
-                    if (property1 == null) {
+                    if (internetMessageIdProperty == null) {
                         Logger.Debug("Generating new id " + messageInfo.Subject + " because property PR_INTERNET_MESSAGE_ID_W does not exist");
                         this.TotalItemsSkipped++;
                         idFound = false;
@@ -90,9 +90,9 @@ namespace PSTExtractor
                     }
 
                     string internetMessageId = "";
-                    if (property1 != null)
+                    if (internetMessageIdProperty != null)
                     {
-                        internetMessageId = property1.GetString();
+                        internetMessageId = internetMessageIdProperty.GetString();
                     }
                     else
                     {
@@ -159,8 +159,8 @@ namespace PSTExtractor
                 foreach (FolderInfo subFolderInfo in folderInfo.GetSubFolders())
                 {
                     string subFolderName = RemoveInvalidFileNameChars(subFolderInfo.DisplayName).TrimEnd('.', ' ');
-                    string subFolder1Path = emlDir + Path.DirectorySeparatorChar + subFolderName;
-                    ExtractMsgFiles(personalStorage, subFolderInfo, subFolder1Path);
+                    string subFolderPath = emlDir + Path.DirectorySeparatorChar + subFolderName;
+                    ExtractMsgFiles(personalStorage, subFolderInfo, subFolderPath);
                 }
             }
         }
