@@ -117,7 +117,6 @@ namespace PSTExtractor
                     //extract message from personal storage
                     MapiMessage mapiMessage = personalStorage.ExtractMessage(messageInfo);
 
-                    string messageId = mapiMessage.InternetMessageId;
                     // save message as EML
                     mapiMessage.Save(emlFileName, SaveOptions.DefaultEml);
 
@@ -264,7 +263,7 @@ namespace PSTExtractor
             }
             if (!String.IsNullOrEmpty(convId))
             {
-                metaDataContent += "\"conversationId\":" + convId; ;
+                metaDataContent += "\"conversationId\":" + convId;
             }
 
 
@@ -318,10 +317,10 @@ namespace PSTExtractor
             if (verbExecutedProp != null)
             {
                 string verbExecutedValue = verbExecutedProp.ToString();
-                if (verbExecutedValue.ToString() == "102" || verbExecutedValue.ToString() == "103")
+                if (verbExecutedValue == "102" || verbExecutedValue == "103")
                 {
                     flags += "r";
-                }else if(verbExecutedValue.ToString() == "104" || verbExecutedValue.ToString() == "108")
+                }else if(verbExecutedValue == "104" || verbExecutedValue == "108")
                 {
                     flags += "w";
                 }

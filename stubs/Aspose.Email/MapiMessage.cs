@@ -62,7 +62,7 @@ namespace Aspose.Email.Mapi
         internal MapiMessage(IntPtr item)
         {
             Flags = (MapiMessageFlags)(Libpff.GetProperty(item, 0x0E07)?.Int32 ?? 0);
-            InternetMessageId = Libpff.GetString(item, 0x1035);
+            string internetMessageId = Libpff.GetString(item, 0x1035);
             Categories = ReadMultiValueStrings(Libpff.GetProperty(item, 0, 0x101F, 0, name: "Keywords"));
 
             message.From.Add(new MailboxAddress(Libpff.GetString(item, 0x0C1A), Libpff.GetString(item, 0x0C1F) ?? ""));
@@ -99,7 +99,7 @@ namespace Aspose.Email.Mapi
             message.Body = body.ToMessageBody();
 
             // MimeKit's own Message-Id gives way to the message's, written as "Message-ID".
-            string messageId = InternetMessageId ?? Regex.Match(Libpff.GetString(item, 0x007D) ?? "", @"^Message-ID:\s*(<[^>]*>)", RegexOptions.IgnoreCase | RegexOptions.Multiline).Groups[1].Value;
+            string messageId = internetMessageId ?? Regex.Match(Libpff.GetString(item, 0x007D) ?? "", @"^Message-ID:\s*(<[^>]*>)", RegexOptions.IgnoreCase | RegexOptions.Multiline).Groups[1].Value;
             message.Headers.Remove(HeaderId.MessageId);
             if (messageId != "")
             {
@@ -110,8 +110,6 @@ namespace Aspose.Email.Mapi
         public MapiMessageFlags Flags { get; }
 
         public string[] Categories { get; }
-
-        public string InternetMessageId { get; }
 
         public void Save(string fileName, SaveOptions saveOptions)
         {
