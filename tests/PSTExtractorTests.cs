@@ -65,7 +65,7 @@ namespace PSTExtractor
             Assert.Equal("report.txt", attachment.FileName);
             var content = new MemoryStream();
             attachment.Content.DecodeTo(content);
-            Assert.Equal("Revenue grew 5%.\n", System.Text.Encoding.UTF8.GetString(content.ToArray()));
+            Assert.Equal("Revenue grew 5%.\n", Encoding.UTF8.GetString(content.ToArray()));
             Assert.Contains("<b>plan", MimeMessage.Load(Path.Combine(inbox, "Projects", "<m4.plan@example.com>.eml")).HtmlBody);
         }
 
